@@ -12,7 +12,7 @@ internal static class Program
     private static void Main(string[] args)
     {
         // Serilog's daily rolling inserts the date before the extension, so files are named like
-        // "logs20240101.log" in the base directory.
+        // "20240101.log" in a logs folder in the base directory.
         var logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs",".log");
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
@@ -21,6 +21,8 @@ internal static class Program
         // Needs at least endpoint and command; with fewer arguments the process exits without
         // logging anything.
         if (args.Length < 2) return;
+        Log.Information("Arguments: {Arguments}", args);
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => Log.Fatal((Exception)e.ExceptionObject, "Command failed");
         var endpoint = args[0];
 
         switch (args[1])
@@ -72,13 +74,11 @@ internal static class Program
         {
             { new StreamContent(stream), "formFile", Path.GetFileName(filePath) }
         };
-        // barkodNo and sonuc go into the query string without escaping, so reserved characters
-        // such as "&" or "#" change the request.
-        var response = await httpClient.PostAsync($"/api/UploadPdf?barkodNo={barkodNo}&sonuc={sonuc}", content);
+        var response = await httpClient.PostAsync($"/api/UploadPdf?barkodNo={Uri.EscapeDataString(barkodNo)}&sonuc={Uri.EscapeDataString(sonuc)}", content);
         if (response.StatusCode != System.Net.HttpStatusCode.OK)
         {
-            // The message embeds the response object's description, not the body.
-            throw new Exception($"Barkod:{barkodNo} File:{filePath} Response:{response}");
+            var reponseStr = await response.Content.ReadAsStringAsync();
+            throw new Exception($"Barkod:{barkodNo} File:{filePath} Response:{reponseStr}");
         }
     }
 }

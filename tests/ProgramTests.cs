@@ -56,10 +56,14 @@ public class ProgramTests
     {
         var path = Path.GetTempFileName();
         File.WriteAllText(path, "%PDF-1.4 test");
-        var (request, body) = Assert.Single(Run(HttpStatusCode.OK, "UploadPdf", "B2", path));
-        Assert.Equal("/api/UploadPdf?barkodNo=B2&sonuc=", request.RawUrl);
+        var (request, body) = Assert.Single(Run(HttpStatusCode.OK, "UploadPdf", "B 2&#+", path, "2+ A&B #3"));
+        Assert.Equal("/api/UploadPdf", request.Url!.AbsolutePath);
+        Assert.Equal("B 2&#+", request.QueryString["barkodNo"]);
+        Assert.Equal("2+ A&B #3", request.QueryString["sonuc"]);
         Assert.Contains("name=formFile", body);
         Assert.Contains("%PDF-1.4 test", body);
+        (request, _) = Assert.Single(Run(HttpStatusCode.OK, "UploadPdf", "B2", path));
+        Assert.Equal("/api/UploadPdf?barkodNo=B2&sonuc=", request.RawUrl);
     }
 
     [Fact]
@@ -67,6 +71,9 @@ public class ProgramTests
     {
         var error = Assert.Throws<Exception>(() => Run(HttpStatusCode.Created, "LabSonuc", "B1", "7", "pozitif"));
         Assert.Equal("Barkod:B1 hizmetAltId:7 Response:reason", error.Message);
+        var path = Path.GetTempFileName();
+        error = Assert.Throws<Exception>(() => Run(HttpStatusCode.InternalServerError, "UploadPdf", "B2", path));
+        Assert.Equal($"Barkod:B2 File:{path} Response:reason", error.Message);
     }
 
     [Theory]
@@ -76,5 +83,15 @@ public class ProgramTests
     public void UnknownCommandOrWrongCountSendsNothing(params string[] args)
     {
         Assert.Empty(Run(HttpStatusCode.OK, args));
+    }
+
+    [Fact]
+    public void RunIsLogged()
+    {
+        var barkodNo = Guid.NewGuid().ToString();
+        Run(HttpStatusCode.OK, "LabSonuc", barkodNo, "7", "pozitif");
+        var log = Path.Combine(AppContext.BaseDirectory, "logs", $"{DateTime.Now:yyyyMMdd}.log");
+        using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        Assert.Contains(barkodNo, reader.ReadToEnd());
     }
 }
